@@ -1,0 +1,14 @@
+namespace CopyHotKey;
+
+internal static class ApplicationConfiguration
+{
+    /// <summary>
+    /// Call before any form is created; the text rendering setting throws otherwise.
+    /// </summary>
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}
