@@ -9,6 +9,6 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        // net48 reads the SystemAware DPI mode from App.config (DpiAwareness).
     }
 }

@@ -268,7 +268,7 @@ public sealed class HistoryStore
         }
         sha.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
         var hash = sha.Hash!;
-        return Convert.ToHexString(hash);
+        return BitConverter.ToString(hash).Replace("-", string.Empty);
     }
 
     private static void AddData(System.Security.Cryptography.SHA256 sha, byte[] data)

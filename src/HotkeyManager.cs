@@ -100,7 +100,7 @@ public sealed class HotkeyManager : IDisposable
         if (string.IsNullOrWhiteSpace(s)) return false;
         // Tokens are order-free and the last key token wins. Unknown multi-character tokens are
         // ignored, but an unsupported single character rejects the whole string.
-        foreach (var tok in s.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var tok in s.Split(new[] { '+' }, StringSplitOptions.RemoveEmptyEntries))
         {
             var t = tok.Trim();
             if (string.Equals(t, "Ctrl", StringComparison.OrdinalIgnoreCase) || string.Equals(t, "Control", StringComparison.OrdinalIgnoreCase)) modifiers |= ModControl;

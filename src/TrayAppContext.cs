@@ -367,9 +367,9 @@ internal sealed partial class TrayAppContext : ApplicationContext
                         // entries never reach history.
                         if (!string.IsNullOrEmpty(text) || !string.IsNullOrEmpty(html) || !string.IsNullOrEmpty(rtf) || (png != null && png.Length > 0) || (files != null && files.Length > 0))
                         {
-                            // addToOsClipboard is false, so importing does not replace what is
-                            // currently on the clipboard.
-                            _history.AddSnapshot(text, html, rtf, png, files, sourceExe: null, addToOsClipboard: false);
+                            // AddSnapshot only records the item, so importing does not replace what
+                            // is currently on the clipboard.
+                            _history.AddSnapshot(text, html, rtf, png, files, sourceExe: null);
                         }
                     }
                     // This logs the count of OS items seen, not how many were actually added.
@@ -460,6 +460,9 @@ internal sealed partial class TrayAppContext : ApplicationContext
 
         var shortcutsItem = new ToolStripMenuItem("Customize Shortcuts…");
         shortcutsItem.Click += (_, __) => ShowShortcutSettings();
+
+        var settingsItem = new ToolStripMenuItem("Settings…");
+        settingsItem.Click += (_, __) => ShowSettings();
 
         var clearItem = new ToolStripMenuItem("Clear History");
         clearItem.Click += (s, e) => _history.Clear();
@@ -552,6 +555,7 @@ internal sealed partial class TrayAppContext : ApplicationContext
         menu.Items.Insert(0, enableItem);
         menu.Items.Add(helpItem);
         menu.Items.Add(shortcutsItem);
+        menu.Items.Add(settingsItem);
         menu.Items.Add(_loggingItem);
         menu.Items.Add(_pauseCaptureItem);
         menu.Items.Add(_startupItem);
@@ -834,7 +838,7 @@ internal sealed partial class TrayAppContext : ApplicationContext
         {
             // Blank lines are dropped and entries trimmed. The remaining lines map in order to
             // number keys 1..9.
-            var lines = txtNums.Text.Split(LineSeparators, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var lines = txtNums.Text.Split(LineSeparators, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
             _settings = new Settings(_settings)
             {
                 PreviousPasteHotkey = txtPrev.Text,
@@ -1359,7 +1363,7 @@ internal sealed partial class TrayAppContext : ApplicationContext
             var chkOcr = new CheckBox { Left = 250, Top = 348, Checked = _settings.EnableOcr };
 
             var lblOcrLang = new Label { Text = "OCR Language (e.g. en-US, fr-FR)", Left = 16, Top = 380, AutoSize = true };
-            var txtOcrLang = new TextBox { Left = 250, Top = 376, Width = 200, Text = _settings.OcrLanguage ?? string.Empty, PlaceholderText = "auto" };
+            var txtOcrLang = new TextBox { Left = 250, Top = 376, Width = 200, Text = _settings.OcrLanguage ?? string.Empty };
 
             var lblBlack = new Label { Text = "Blacklist (one per line, process names like notepad.exe or Notepad)", Left = 16, Top = 410, AutoSize = true };
             var txtBlack = new TextBox { Left = 16, Top = 430, Width = 450, Height = 60, Multiline = true, ScrollBars = ScrollBars.Vertical, Text = string.Join(Environment.NewLine, _settings.Blacklist ?? Array.Empty<string>()) };
@@ -1407,9 +1411,10 @@ internal sealed partial class TrayAppContext : ApplicationContext
                 _history.Clear();
                 var newHistory = new HistoryStore(_settings.HistorySize, _settings.MaxTextBytes, _settings.MaxHtmlBytes, _settings.MaxRtfBytes, _settings.MaxImageBytes, _settings.MaxFileCount);
                 newHistory.LoadItems(items);
-                foreach (var it in newHistory.Items.ToList())
+                // Oldest first, since each AddSnapshot puts its item on top.
+                foreach (var it in newHistory.Items.Reverse().ToList())
                 {
-                    _history.AddSnapshot(it.Text, it.Html, it.Rtf, it.ImagePng, it.Files, it.SourceExe, addToOsClipboard: false);
+                    _history.AddSnapshot(it.Text, it.Html, it.Rtf, it.ImagePng, it.Files, it.SourceExe, isSessionOnly: it.IsSessionOnly);
                 }
 
                 // Writes the file with the new persistence and encryption choices straight away,
@@ -1468,8 +1473,8 @@ internal sealed partial class TrayAppContext : ApplicationContext
         try
         {
             var list = new ListBox { Left = 16, Top = 16, Width = 220, Height = 360, IntegralHeight = false };
-            var txtTitle = new TextBox { Left = 250, Top = 16, Width = 440, PlaceholderText = "Title" };
-            var txtHotkey = new TextBox { Left = 250, Top = 48, Width = 200, PlaceholderText = "Hotkey (press keys)" };
+            var txtTitle = new TextBox { Left = 250, Top = 16, Width = 440 };
+            var txtHotkey = new TextBox { Left = 250, Top = 48, Width = 200 };
             var hkNote = new Label { Left = 460, Top = 52, Width = 230, Text = "Leave blank to disable hotkey" };
             var txtBody = new TextBox { Left = 250, Top = 80, Width = 440, Height = 296, Multiline = true, ScrollBars = ScrollBars.Vertical };
             var btnAdd = new Button { Left = 16, Top = 382, Width = 60, Text = "Add" };

@@ -29,9 +29,9 @@ internal sealed record UpdateCheckResult(
     /// </summary>
     public static UpdateCheckResult Failure(Version currentVersion, string? rawPayload, string errorMessage)
     {
-        ArgumentNullException.ThrowIfNull(currentVersion);
+        if (currentVersion is null) throw new ArgumentNullException(nameof(currentVersion));
         // Only null is rejected here; an empty message would still make IsSuccess report true.
-        ArgumentNullException.ThrowIfNull(errorMessage);
+        if (errorMessage is null) throw new ArgumentNullException(nameof(errorMessage));
 
         return new UpdateCheckResult(
             CurrentVersion: currentVersion,

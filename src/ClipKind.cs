@@ -1,0 +1,10 @@
+namespace CopyHotKey;
+
+public enum ClipKind
+{
+    Text,
+    Html,
+    Rtf,
+    Image,
+    Files
+}

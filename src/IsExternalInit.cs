@@ -1,0 +1,8 @@
+namespace System.Runtime.CompilerServices;
+
+/// <summary>
+/// net48 lacks this marker type; the compiler needs it for records and init accessors.
+/// </summary>
+internal static class IsExternalInit
+{
+}

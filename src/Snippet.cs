@@ -1,0 +1,3 @@
+namespace CopyHotKey;
+
+public record Snippet(string Title, string Text);

@@ -1,0 +1,58 @@
+namespace CopyHotKey.Tests;
+
+/// <summary>
+/// Through the program's own start-up and exit (TrayAppContext).
+/// </summary>
+public class TrayAppTests
+{
+    private static string HistoryPath => Path.Combine(Desktop.AppDataDir, "history.json");
+
+    private static HistoryStore RunApp(Action<HistoryStore>? whileRunning = null)
+    {
+        var app = new TrayAppContext();
+        var history = Desktop.Field<HistoryStore>(app, "_history");
+        Desktop.Pump(200);
+        whileRunning?.Invoke(history);
+        app.ExitThread();
+        return history;
+    }
+
+    [Fact]
+    public void Start_up_imports_the_text_on_the_os_clipboard() => Desktop.Run(() =>
+    {
+        Clipboard.SetText("on the clipboard before start");
+
+        var history = RunApp();
+
+        Assert.Equal("on the clipboard before start", history.GetNth(1)?.Text);
+    });
+
+    [Fact]
+    public void History_is_saved_at_exit_encrypted_or_plain_and_loads_back_without_session_only_items() => Desktop.Run(() =>
+    {
+        new Settings { PersistHistory = true, EncryptHistoryAtRest = true }.Save();
+        try
+        {
+            RunApp(h =>
+            {
+                h.Clear();
+                h.AddText("kept across restarts", "test");
+                h.AddSnapshot("session secret", null, null, null, null, "test", isSessionOnly: true);
+            });
+            var bytes = File.ReadAllBytes(HistoryPath);
+            Assert.Equal("DPAPI-V1\n", System.Text.Encoding.ASCII.GetString(bytes, 0, 9));
+            Assert.DoesNotContain("kept across restarts", System.Text.Encoding.UTF8.GetString(bytes));
+
+            new Settings { PersistHistory = true, EncryptHistoryAtRest = false }.Save();
+            var loaded = RunApp();
+            Assert.Equal("kept across restarts", loaded.GetNth(loaded.Count)!.Text);
+            Assert.DoesNotContain(loaded.Items, i => i.Text == "session secret");
+            Assert.Contains("kept across restarts", File.ReadAllText(HistoryPath));
+        }
+        finally
+        {
+            new Settings().Save();
+            File.Delete(HistoryPath);
+        }
+    });
+}
