@@ -129,6 +129,10 @@ static void handle_event(XEvent *ev)
             if (h->keycode == ev->xkey.keycode && h->mask == state)
                 send_message((Window)h->hwnd, WM_HOTKEY, h->id, (intptr_t)((h->vk << 16) | (h->mods & 0xF)));
         }
+        /* The grab ends at once, as Windows holds none, so keystrokes that follow (the
+         * paste's Ctrl+V) reach the focused window even while the hotkey is still held. */
+        XUngrabKeyboard(dpy, CurrentTime);
+        XFlush(dpy);
     } else if (ev->type == xfixes_event_base + XFixesSelectionNotify) {
         for (int i = 0; i < listener_count; i++)
             send_message((Window)listeners[i], WM_CLIPBOARDUPDATE, 0, 0);
