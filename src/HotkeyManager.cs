@@ -15,7 +15,7 @@ public sealed class HotkeyManager : IDisposable
     private readonly NativeMessageWindow? _window;
     private readonly nint _handle;
     private readonly Dictionary<int, Action> _handlers = new();
-    private readonly Settings _settings;
+    private Settings _settings;
     private readonly Paster _paster;
     private readonly HistoryStore _history;
     private readonly IHotkeyRegistrar _registrar;
@@ -231,6 +231,15 @@ public sealed class HotkeyManager : IDisposable
     {
         get => _enabled;
         set => _enabled = value;
+    }
+
+    /// <summary>
+    /// The settings RegisterFromSettings reads; replaced when the shortcuts are changed.
+    /// </summary>
+    public Settings Settings
+    {
+        get => _settings;
+        set => _settings = value;
     }
 
     public void RegisterHelpOverlay(Action showHelp)

@@ -695,7 +695,8 @@ internal sealed partial class TrayAppContext : ApplicationContext
 
             if (manual)
             {
-                ShowUpdateUpToDateMessage();
+                // A failed check comes back as a result, not an exception.
+                if (result.IsSuccess) ShowUpdateUpToDateMessage(); else ShowUpdateFailure();
             }
         }
     }
@@ -852,6 +853,7 @@ internal sealed partial class TrayAppContext : ApplicationContext
             {
                 // Registration uses the settings just saved. A malformed hotkey string throws
                 // here, which skips the confirmation balloon.
+                _hotkeys.Settings = _settings;
                 _hotkeys.RegisterFromSettings(ShowOrCycleHistoryPopup, ToggleHelpOverlay);
                 _notifyIcon.BalloonTipTitle = "CopyHotKey";
                 _notifyIcon.BalloonTipText = "Shortcuts updated.";
@@ -1258,7 +1260,7 @@ internal sealed partial class TrayAppContext : ApplicationContext
             Text = "Settings",
             StartPosition = FormStartPosition.CenterParent,
             Width = 500,
-            Height = 520,
+            Height = 570,
             FormBorderStyle = FormBorderStyle.FixedDialog,
             MaximizeBox = false,
             MinimizeBox = false

@@ -29,7 +29,7 @@ public class HotkeyManagerTests
     private static HashSet<(uint, uint)> Combos(FakeRegistrar r) => new(r.Held.Values.Select(v => (v.Mods & ~NoRepeat, v.Vk)));
 
     [Fact]
-    public void Custom_strings_parse_in_any_order_and_case_and_replace_earlier_registrations()
+    public void Changed_shortcuts_parse_in_any_order_and_case_and_replace_the_earlier_ones()
     {
         var settings = new Settings
         {
@@ -40,9 +40,10 @@ public class HotkeyManagerTests
             Snippets = new[] { new Snippet("one", "1"), new Snippet("two", "2") },
             SnippetHotkeys = new[] { "", "Ctrl+Alt+S", "Ctrl+Alt+Z" },
         };
-        var (manager, registrar) = Create(settings);
+        var (manager, registrar) = Create(new Settings());
 
         manager.RegisterFromSettings(() => { }, () => { });
+        manager.Settings = settings;
         manager.RegisterFromSettings(() => { }, () => { });
 
         Assert.Equal(new HashSet<(uint, uint)>
