@@ -17,22 +17,20 @@ internal static class Logging
 
     public static string LogFilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CopyHotKey", "logs", "app.log");
 
-    /// <summary>
-    /// Follows the saved EnableLogging setting.
-    /// </summary>
     public static ILoggerFactory CreateLoggerFactory() => CreateLoggerFactory(Settings.Load().EnableLogging, true);
 
     /// <summary>
-    /// With logging off the factory has no provider, so nothing is written.
+    /// enableLogging is the starting state; after that the file log follows the saved
+    /// EnableLogging setting, so "Enable Logging" takes effect at once.
     /// </summary>
     public static ILoggerFactory CreateLoggerFactory(bool enableLogging, bool logToFile)
     {
         return LoggerFactory.Create(builder =>
         {
             builder.SetMinimumLevel(LogLevel.Information);
-            if (enableLogging && logToFile)
+            if (logToFile)
             {
-                builder.AddProvider(new FileLoggerProvider(LogFilePath));
+                builder.AddProvider(new FileLoggerProvider(LogFilePath, enableLogging));
             }
         });
     }
@@ -44,10 +42,34 @@ internal static class Logging
     {
         private readonly string _path;
         private readonly object _lock = new();
+        private DateTime _settingsWritten;
+        private bool _enabled;
 
-        public FileLoggerProvider(string path)
+        public FileLoggerProvider(string path, bool enabled)
         {
             _path = path;
+            _enabled = enabled;
+            _settingsWritten = File.GetLastWriteTimeUtc(Settings.FilePath);
+        }
+
+        /// <summary>
+        /// Settings are read again only when settings.json has been written since.
+        /// </summary>
+        private bool Enabled
+        {
+            get
+            {
+                lock (_lock)
+                {
+                    var written = File.GetLastWriteTimeUtc(Settings.FilePath);
+                    if (written != _settingsWritten)
+                    {
+                        _settingsWritten = written;
+                        _enabled = Settings.Load().EnableLogging;
+                    }
+                    return _enabled;
+                }
+            }
         }
 
         public ILogger CreateLogger(string categoryName) => new FileLogger(this, categoryName);
@@ -82,7 +104,7 @@ internal static class Logging
 
             public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
 
-            public bool IsEnabled(LogLevel logLevel) => logLevel != LogLevel.None;
+            public bool IsEnabled(LogLevel logLevel) => logLevel != LogLevel.None && _provider.Enabled;
 
             public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
             {
