@@ -1405,6 +1405,7 @@ internal sealed partial class TrayAppContext : ApplicationContext
                     EncryptHistoryAtRest = chkEncrypt.Checked
                 };
                 _settings.Save();
+                _clipboardMonitor.SetBlacklist(_settings.Blacklist);
 
                 // Rebuild history preserving items as much as possible
                 var items = _history.Items.ToList();
@@ -1687,6 +1688,9 @@ internal sealed partial class TrayAppContext : ApplicationContext
                 _settings.Save();
                 // Update snippets root label/menu if available
                 if (_snippetsRoot is not null) RebuildSnippetsMenu(_snippetsRoot);
+                // Snippet hotkeys take effect at once.
+                _hotkeys.Settings = _settings;
+                _hotkeys.RegisterFromSettings(ShowOrCycleHistoryPopup, ToggleHelpOverlay);
             }
         }
         finally { }
