@@ -44,7 +44,7 @@ static HWND listeners[MAX_ENTRIES];
 static int listener_count;
 static char *messages[MAX_ENTRIES];
 static int message_count;
-static int grab_failed;
+static int x_error;
 static XErrorHandler previous_handler;
 
 /* Windows virtual-key codes to X keysyms, for the keys hotkeys and keystrokes use. */
@@ -156,9 +156,24 @@ static void *event_thread(void *arg)
     return NULL;
 }
 
+/* Errors on this library's connection (a window gone before a message or property reached
+ * it, a grab another client holds) are recorded, never passed on: Mono's handler must not
+ * run on the reader thread. Errors on other connections go to the handler before this one. */
+static int error_handler(Display *d, XErrorEvent *e)
+{
+    if (d == dpy) {
+        x_error = 1;
+        return 0;
+    }
+    return previous_handler ? previous_handler(d, e) : 0;
+}
+
 /* Opens this library's X connection and its reader thread on first use; lock must be held. */
 static BOOL ensure_display(void)
 {
+    /* Kept in place on every call, in case Mono set its own after this library did. */
+    XErrorHandler current = XSetErrorHandler(error_handler);
+    if (current != error_handler) previous_handler = current;
     if (dpy) return 1;
     int error_base;
     Display *d = XOpenDisplay(NULL);
@@ -174,15 +189,6 @@ static BOOL ensure_display(void)
     pthread_create(&thread, NULL, event_thread, NULL);
     pthread_detach(thread);
     return 1;
-}
-
-static int grab_error_handler(Display *d, XErrorEvent *e)
-{
-    if (d == dpy) {
-        grab_failed = 1;
-        return 0;
-    }
-    return previous_handler ? previous_handler(d, e) : 0;
 }
 
 /* The grab is also made with NumLock (Mod2) and CapsLock on, so they don't block the hotkey. */
@@ -209,12 +215,10 @@ BOOL RegisterHotKey(HWND hwnd, int id, UINT mods, UINT vk)
         if (ok) {
             /* Another client's grab of the same combination fails with BadAccess. */
             XSync(dpy, False);
-            grab_failed = 0;
-            previous_handler = XSetErrorHandler(grab_error_handler);
+            x_error = 0;
             grab(&h, 1);
             XSync(dpy, False);
-            XSetErrorHandler(previous_handler);
-            if (grab_failed) {
+            if (x_error) {
                 grab(&h, 0);
                 XFlush(dpy);
                 ok = 0;
@@ -250,8 +254,9 @@ BOOL AddClipboardFormatListener(HWND hwnd)
     pthread_mutex_lock(&lock);
     if (ensure_display() && listener_count < MAX_ENTRIES) {
         if (listener_count == 0) {
+            /* Synced, so a change another client makes right after this call is reported. */
             XFixesSelectSelectionInput(dpy, root, clipboard_atom, XFixesSetSelectionOwnerNotifyMask);
-            XFlush(dpy);
+            XSync(dpy, False);
         }
         listeners[listener_count++] = hwnd;
         ok = 1;
