@@ -58,18 +58,19 @@ internal static class HistorySearch
     }
 
     /// <summary>
-    /// Classic edit distance with a full (n+1)×(m+1) table. Memory grows with segment length times
-    /// needle length.
+    /// Edit distance from t to its closest substring of s, so the text around a match in the
+    /// segment costs nothing. The full (n+1)×(m+1) table grows with segment length times needle
+    /// length.
     /// </summary>
     private static int LevenshteinDistance(string s, string t)
     {
         int n = s.Length;
         int m = t.Length;
         if (n == 0) return m;
-        if (m == 0) return n;
+        if (m == 0) return 0;
 
         var dp = new int[n + 1, m + 1];
-        for (int i = 0; i <= n; i++) dp[i, 0] = i;
+        for (int i = 0; i <= n; i++) dp[i, 0] = 0;
         for (int j = 0; j <= m; j++) dp[0, j] = j;
 
         for (int i = 1; i <= n; i++)
@@ -82,7 +83,9 @@ internal static class HistorySearch
                 dp[i, j] = Math.Min(Math.Min(dp[i - 1, j] + 1, dp[i, j - 1] + 1), dp[i - 1, j - 1] + cost);
             }
         }
-        return dp[n, m];
+        int best = m;
+        for (int i = 0; i <= n; i++) best = Math.Min(best, dp[i, m]);
+        return best;
     }
 }
 
@@ -149,12 +152,6 @@ public sealed class HistoryStore
 
     public void AddSnapshot(string? text, string? html, string? rtf, byte[]? imagePng, string[]? files, string sourceExe, bool isSessionOnly = false)
     {
-        if (string.IsNullOrEmpty(text) && string.IsNullOrEmpty(html) && string.IsNullOrEmpty(rtf) &&
-            (imagePng == null || imagePng.Length == 0) && (files == null || files.Length == 0))
-        {
-            return;
-        }
-
         // Each oversized format is dropped on its own while the rest of the snapshot is kept. File
         // lists are truncated instead of dropped.
         if (!string.IsNullOrEmpty(text))
@@ -174,6 +171,12 @@ public sealed class HistoryStore
         if (files != null && files.Length > 0 && files.Length > _maxFileCount)
         {
             files = files.Take(_maxFileCount).ToArray();
+        }
+        // A snapshot with nothing left after the drops adds no item.
+        if (string.IsNullOrEmpty(text) && string.IsNullOrEmpty(html) && string.IsNullOrEmpty(rtf) &&
+            (imagePng == null || imagePng.Length == 0) && (files == null || files.Length == 0))
+        {
+            return;
         }
 
         // Kind priority is text, then image, then files, then HTML, and RTF last.
@@ -238,7 +241,7 @@ public sealed class HistoryStore
         // skipped before Take, so capacity counts only kept items.
         foreach (var item in items.Where(i =>
                      (i.ImagePng == null || i.ImagePng.Length <= _maxImageBytes) &&
-                     (i.Files == null || i.Files.Length >= 0) &&
+                     (i.Files == null || i.Files.Length <= _maxFileCount) &&
                      (i.Text == null || System.Text.Encoding.UTF8.GetByteCount(i.Text) <= _maxTextBytes) &&
                      (i.Html == null || System.Text.Encoding.UTF8.GetByteCount(i.Html) <= _maxHtmlBytes) &&
                      (i.Rtf == null || System.Text.Encoding.UTF8.GetByteCount(i.Rtf) <= _maxRtfBytes)).Take(_capacity))

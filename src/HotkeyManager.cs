@@ -167,12 +167,13 @@ public sealed class HotkeyManager : IDisposable
             else any = true;
         }
 
-        // Any failure layers the default set on top of the custom bindings that did succeed.
+        // Any failure layers the default set on top of the custom bindings that did succeed. The
+        // popup's default is added only when no popup hotkey is held, so its id stays the one held.
         if (any)
         {
             // Fallback to defaults if any fail
             RegisterDefaults();
-            RegisterHistoryPopup(showOrCycleHistory);
+            EnableHistoryPopupHotkey(showOrCycleHistory);
             RegisterHelpOverlay(showHelp);
         }
 

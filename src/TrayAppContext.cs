@@ -43,6 +43,7 @@ internal sealed partial class TrayAppContext : ApplicationContext
     private System.Windows.Forms.Timer? _iconCheckTimer;
     private int _iconCheckTicks;
     private bool _historyDirty;
+    private bool _revertingStartupItem;
     private System.Windows.Forms.Timer? _autosaveTimer;
     private readonly Version _currentVersion;
     private readonly ILogger _updateLogger;
@@ -183,9 +184,9 @@ internal sealed partial class TrayAppContext : ApplicationContext
             _autosaveTimer = new System.Windows.Forms.Timer { Interval = 30000 };
             _autosaveTimer.Tick += (_, __) =>
             {
-                // The dirty flag is cleared only after SaveHistory returns. Any exception is
-                // swallowed, and the flag stays set so the next tick retries.
-                try { if (_historyDirty) { SaveHistory(); _historyDirty = false; } } catch { }
+                // The dirty flag is cleared before saving, and a failed SaveHistory sets it again, so
+                // the next tick retries.
+                try { if (_historyDirty) { _historyDirty = false; SaveHistory(); } } catch { }
             };
             _autosaveTimer.Start();
         }
@@ -438,6 +439,7 @@ internal sealed partial class TrayAppContext : ApplicationContext
         _startupItem = new ToolStripMenuItem("Start with Windows") { CheckOnClick = true, Checked = _settings.StartWithWindows };
         _startupItem.CheckedChanged += (_, __) =>
         {
+            if (_revertingStartupItem) return;
             var enable = _startupItem.Checked;
             try
             {
@@ -449,9 +451,11 @@ internal sealed partial class TrayAppContext : ApplicationContext
             catch (Exception ex)
             {
                 _log.LogDebug(ex, "Failed to update startup setting");
-                // Restores the checkbox when writing to the registry fails. Setting Checked again
-                // raises CheckedChanged, which tries once more with the opposite value.
+                // Restores the checkbox when writing to the registry fails. The flag keeps the
+                // CheckedChanged that this raises from writing again.
+                _revertingStartupItem = true;
                 try { _startupItem.Checked = !enable; } catch { }
+                finally { _revertingStartupItem = false; }
             }
         };
 
@@ -879,7 +883,10 @@ internal sealed partial class TrayAppContext : ApplicationContext
         }
         finally
         {
-            ExitThread();
+            // The exit waits until the balloon has been shown, since exiting removes the tray icon.
+            var exitTimer = new System.Windows.Forms.Timer { Interval = 2500 };
+            exitTimer.Tick += (_, __) => { exitTimer.Dispose(); ExitThread(); };
+            exitTimer.Start();
         }
     }
 
@@ -1131,13 +1138,17 @@ internal sealed partial class TrayAppContext : ApplicationContext
         catch (Exception ex)
         {
             _log.LogDebug(ex, "SaveHistory failed");
+            _historyDirty = true;
         }
     }
 
     private void RebuildHistoryMenu()
     {
         if (_historyRoot is null) return;
+        // The old items are disposed, which also releases their thumbnails.
+        var oldItems = _historyRoot.DropDownItems.Cast<ToolStripItem>().ToList();
         _historyRoot.DropDownItems.Clear();
+        foreach (var old in oldItems) old.Dispose();
 
         int index = 1;
         // Only the 20 most recent items appear in the tray menu. The full history lives in the
@@ -1462,6 +1473,9 @@ internal sealed partial class TrayAppContext : ApplicationContext
 
     private void ShowSnippetManager()
     {
+        // The dialog edits a copy of the snippets, and Cancel puts the settings from before it back.
+        var settingsBefore = _settings;
+        _settings = new Settings(_settings) { Snippets = _settings.Snippets?.ToArray() };
         using var form = new Form
         {
             Text = "Manage Snippets",
@@ -1588,7 +1602,7 @@ internal sealed partial class TrayAppContext : ApplicationContext
 
                     arr[sel] = hk;
                     // These edits change _settings in memory only. Nothing is written until Save
-                    // is pressed, and Cancel still leaves them in memory.
+                    // is pressed, and Cancel undoes them.
                     _settings = new Settings(_settings) { SnippetHotkeys = arr.ToArray() };
                     var title = snippets[sel].Title;
                     if (!string.IsNullOrWhiteSpace(arr[sel])) title += "  [" + arr[sel] + "]";
@@ -1666,8 +1680,8 @@ internal sealed partial class TrayAppContext : ApplicationContext
                 {
                     var sn = _settings.Snippets![idx];
                     var newTitle = (txtTitle.Text ?? string.Empty).Trim();
-                    // This writes into the current Snippets array in place instead of making a new
-                    // Settings, so a Cancel does not undo it.
+                    // This writes into the dialog's copy of the Snippets array in place instead of
+                    // making a new Settings.
                     _settings.Snippets[idx] = new Snippet(newTitle, sn.Text);
                     var hk = (_settings.SnippetHotkeys?.Length ?? 0) > idx ? _settings.SnippetHotkeys![idx] : null;
                     list.Items[idx] = string.IsNullOrWhiteSpace(hk) ? newTitle : newTitle + "  [" + hk + "]";
@@ -1692,6 +1706,7 @@ internal sealed partial class TrayAppContext : ApplicationContext
                 _hotkeys.Settings = _settings;
                 _hotkeys.RegisterFromSettings(ShowOrCycleHistoryPopup, ToggleHelpOverlay);
             }
+            else _settings = settingsBefore;
         }
         finally { }
     }

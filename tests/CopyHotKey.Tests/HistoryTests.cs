@@ -44,6 +44,7 @@ public class HistoryTests
         history.AddSnapshot("hi", null, null, null, null, "app");
         history.AddText("hi", "app");
         history.AddSnapshot(null, null, null, Array.Empty<byte>(), Array.Empty<string>(), "app");
+        history.AddSnapshot("much too long", null, null, null, null, "app");
         Assert.Equal(4, history.Count);
     }
 
@@ -71,6 +72,7 @@ public class HistoryTests
         Assert.True(HistorySearch.FuzzyMatch("The quarterly report", "REPORT"));
         Assert.True(HistorySearch.FuzzyMatch("report", "raport"));
         Assert.True(HistorySearch.FuzzyMatch("quarterly", "quartrely"));
+        Assert.True(HistorySearch.FuzzyMatch("The meeting notes mention the quarterly report for the finance team", "quartrely"));
         Assert.False(HistorySearch.FuzzyMatch("report", "invoice"));
         Assert.True(HistorySearch.FuzzyMatch(null, ""));
         Assert.False(HistorySearch.FuzzyMatch(null, "x"));

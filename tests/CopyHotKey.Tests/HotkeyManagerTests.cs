@@ -78,5 +78,10 @@ public class HotkeyManagerTests
 
         manager.Dispose();
         Assert.Empty(registrar.Held);
+
+        var (withPopup, held) = Create(new Settings { HelpHotkey = "Shift" });
+        withPopup.RegisterFromSettings(() => { }, () => { });
+        withPopup.DisableHistoryPopupHotkey();
+        Assert.DoesNotContain(Combos(held), c => c.Item2 == (uint)Keys.Oemtilde);
     }
 }

@@ -1,3 +1,5 @@
+using System.Reflection;
+
 namespace CopyHotKey.Tests;
 
 /// <summary>
@@ -53,6 +55,54 @@ public class TrayAppTests
         {
             new Settings().Save();
             File.Delete(HistoryPath);
+        }
+    });
+
+    [Fact]
+    public void A_failed_start_with_windows_write_puts_the_checkbox_back_once() => Desktop.Run(() =>
+    {
+        var app = new TrayAppContext();
+        var startupItem = Desktop.Field<ToolStripMenuItem>(app, "_startupItem");
+        File.Delete(Settings.FilePath);
+        Directory.CreateDirectory(Settings.FilePath);
+        try
+        {
+            startupItem.Checked = true;
+            Assert.False(startupItem.Checked);
+        }
+        finally
+        {
+            Directory.Delete(Settings.FilePath);
+            startupItem.Checked = true;
+            startupItem.Checked = false;
+            app.ExitThread();
+        }
+    });
+
+    [Fact]
+    public void Cancel_in_the_snippet_manager_keeps_the_snippets_as_they_were() => Desktop.Run(() =>
+    {
+        new Settings { Snippets = new[] { new Snippet("Greeting", "hello") } }.Save();
+        var app = new TrayAppContext();
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, __) =>
+        {
+            var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Manage Snippets");
+            if (form == null) return;
+            timer.Stop();
+            form.Controls.OfType<TextBox>().First().Text = "Edited";
+            form.CancelButton!.PerformClick();
+        };
+        try
+        {
+            timer.Start();
+            typeof(TrayAppContext).GetMethod("ShowSnippetManager", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(app, null);
+            Assert.Equal("Greeting", Desktop.Field<Settings>(app, "_settings").Snippets![0].Title);
+        }
+        finally
+        {
+            app.ExitThread();
+            new Settings().Save();
         }
     });
 }

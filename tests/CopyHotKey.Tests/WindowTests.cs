@@ -20,8 +20,6 @@ public class WindowTests
 
         Assert.Equal(4, list.Items.Count);
         search.Text = "raport";
-        Assert.Equal(new[] { "report" }, Rows());
-        search.Text = "report";
         Assert.Equal(new[] { "/tmp/report.pdf", "report" }, Rows());
         kind.SelectedItem = "Files";
         Assert.Equal(new[] { "/tmp/report.pdf" }, Rows());
