@@ -129,47 +129,47 @@ public sealed class HotkeyManager : IDisposable
     {
         // Calling this again replaces every earlier registration.
         ClearRegistrations();
-        bool any = false;
+        bool anyFailed = false;
 
         // Previous paste
         if (TryParseHotkey(_settings.PreviousPasteHotkey, out var mods, out var key))
         {
-            if (!RegisterHotkey(mods, key, () => _paster.PastePrevious())) any = true;
+            if (!RegisterHotkey(mods, key, () => _paster.PastePrevious())) anyFailed = true;
         }
-        else any = true;
+        else anyFailed = true;
 
         // History popup
         if (TryParseHotkey(_settings.HistoryPopupHotkey, out mods, out key))
         {
             _historyPopupId = RegisterHotkeyId(mods, key, showOrCycleHistory);
-            if (_historyPopupId == null) any = true;
+            if (_historyPopupId == null) anyFailed = true;
         }
-        else { RegisterHistoryPopup(showOrCycleHistory); any = true; }
+        else { RegisterHistoryPopup(showOrCycleHistory); anyFailed = true; }
 
         // Help overlay
         if (TryParseHotkey(_settings.HelpHotkey, out mods, out key))
         {
-            if (!RegisterHotkey(mods, key, showHelp)) any = true;
+            if (!RegisterHotkey(mods, key, showHelp)) anyFailed = true;
         }
-        else any = true;
+        else anyFailed = true;
 
         // Number paste hotkeys
         var numbers = _settings.NumberPasteHotkeys ?? Array.Empty<string>();
-        if (numbers.Length == 0) any = true;
+        if (numbers.Length == 0) anyFailed = true;
         // Entries beyond the ninth are ignored, and an empty list counts as a failure.
         for (int i = 0; i < Math.Min(numbers.Length, 9); i++)
         {
             if (TryParseHotkey(numbers[i], out mods, out key))
             {
                 int n = i + 1;
-                if (!RegisterHotkey(mods, key, CreatePaste(n))) any = true;
+                if (!RegisterHotkey(mods, key, CreatePaste(n))) anyFailed = true;
             }
-            else any = true;
+            else anyFailed = true;
         }
 
         // Any failure layers the default set on top of the custom bindings that did succeed. The
         // popup's default is added only when no popup hotkey is held, so its id stays the one held.
-        if (any)
+        if (anyFailed)
         {
             // Fallback to defaults if any fail
             RegisterDefaults();
