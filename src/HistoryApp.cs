@@ -28,32 +28,29 @@ internal static class HistorySearch
         if (string.IsNullOrEmpty(haystack)) return false;
         if (haystack.Contains(needle, StringComparison.OrdinalIgnoreCase)) return true;
 
-        string h = haystack;
-        string n = needle;
-
         // With a long haystack the window is the larger of needle+4 and twice the needle, capped
         // at 120. For a 6-char needle that is max(10, 12) = 12 chars, and the window slides 3
         // chars at a time.
-        int window = Math.Min(Math.Max(n.Length + 4, n.Length * 2), Math.Min(120, h.Length));
+        int window = Math.Min(Math.Max(needle.Length + 4, needle.Length * 2), Math.Min(120, haystack.Length));
         int best = int.MaxValue;
 
         // When the needle is longer than the haystack, the bound is 0, so only one segment, the
         // whole haystack, is compared.
-        for (int start = 0; start <= h.Length - Math.Min(n.Length, h.Length); start += Math.Max(1, n.Length / 2))
+        for (int start = 0; start <= haystack.Length - Math.Min(needle.Length, haystack.Length); start += Math.Max(1, needle.Length / 2))
         {
-            int len = Math.Min(window, h.Length - start);
-            string seg = h.Substring(start, len).ToLowerInvariant();
-            string needleLower = n.ToLowerInvariant();
+            int len = Math.Min(window, haystack.Length - start);
+            string seg = haystack.Substring(start, len).ToLowerInvariant();
+            string needleLower = needle.ToLowerInvariant();
             int d = LevenshteinDistance(seg, needleLower);
             if (d < best) best = d;
             // Stop scanning once a segment is within a quarter of the needle length (at least 1).
             // A 6-char needle stops at distance 1.
-            if (best <= Math.Max(1, n.Length / 4)) break;
+            if (best <= Math.Max(1, needle.Length / 4)) break;
         }
 
         // The match is accepted within a third of the needle length, at least 1. A 6-char needle
         // allows distance 2.
-        int threshold = Math.Max(1, n.Length / 3);
+        int threshold = Math.Max(1, needle.Length / 3);
         return best <= threshold;
     }
 
