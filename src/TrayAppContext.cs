@@ -1561,14 +1561,14 @@ internal sealed partial class TrayAppContext : ApplicationContext
                     if ((modifiers & Keys.Shift) == Keys.Shift) parts.Add("Shift");
                     if (hasWin) parts.Add("Win");
                     string keyText;
-                    if ((int)key >= (int)Keys.A && (int)key <= (int)Keys.Z) keyText = key.ToString().ToUpperInvariant();
-                    else if ((int)key >= (int)Keys.D0 && (int)key <= (int)Keys.D9) keyText = ((char)('0' + (key - Keys.D0))).ToString();
+                    if (key >= Keys.A && key <= Keys.Z) keyText = key.ToString().ToUpperInvariant();
+                    else if (key >= Keys.D0 && key <= Keys.D9) keyText = ((char)('0' + (key - Keys.D0))).ToString();
                     else if (key == Keys.Oem3) keyText = "`"; // backquote
                     else if (key == Keys.Oem2) keyText = "?"; // slash/question (varies by layout)
-                    else if ((int)key >= (int)Keys.NumPad0 && (int)key <= (int)Keys.NumPad9) keyText = "NumPad" + (key - Keys.NumPad0);
+                    else if (key >= Keys.NumPad0 && key <= Keys.NumPad9) keyText = "NumPad" + (key - Keys.NumPad0);
                     else keyText = key.ToString();
                     // A zero key code adds no key part, leaving only the modifiers.
-                    if ((int)key != 0) parts.Add(keyText);
+                    if (key != 0) parts.Add(keyText);
                     return string.Join("+", parts);
                 }
 
